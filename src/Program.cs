@@ -7,13 +7,12 @@ using CommandLine;
 using System.Collections.Generic;
 
 using Dorrevio.Net.Utility;
-using Dorrevio.Net.ViewModels.Agent;
 
 namespace Dorrevio.Service.BackupWatchdog
 {
     internal class Options
     {
-        [Option('c', "conf", Required = false, HelpText = "Configuration file path (default ~/.config/cbu/btriggers.yaml).")]
+        [Option('c', "conf", Required = false, HelpText = "Configuration file path (default ~/.config/cbu/watchdog.yaml).")]
         public string ConfigName { get; set; }
 
         [Option('i', "interactive", Default = false, Required = false, HelpText = "Prompt before running. This is the default.")]
@@ -50,7 +49,7 @@ namespace Dorrevio.Service.BackupWatchdog
             _mConfigName = _opts.ConfigName ?? null;
 
             if (!String.IsNullOrEmpty(_mConfigName))
-                if (!File.Exists(_mConfigName)) {log.Fatal($"No such file exists {_mConfigName}"); Environment.Exit(1);}
+                if (!File.Exists(_mConfigName)) {Console.Error.WriteLine($"No such file exists {_mConfigName}"); Environment.Exit(1);}
 
             _mVerbose = _opts.Verbose;
             _mDebug = _opts.Debug;
