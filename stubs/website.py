@@ -13,6 +13,8 @@ tokens = set()
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def reply(self, status, body=None):
         text = b"" if body is None else json.dumps(body).encode()
         self.send_response(status)
@@ -33,9 +35,9 @@ class Handler(BaseHTTPRequestHandler):
             return True
 
     def do_POST(self):
+        login = self.body()
         if self.path != "/api/internal/auth/appuser":
             return self.reply(404)
-        login = self.body()
         if (login.get("Username"), login.get("Password")) not in data["users"].items():
             return self.reply(401)
         token = secrets.token_hex(16)
@@ -47,8 +49,8 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(200, data["missed"])
 
     def do_PUT(self):
+        backup = self.body()
         if self.signed_in():
-            backup = self.body()
             if backup not in data["missed"]:
                 return self.reply(404)
             data["missed"].remove(backup)
