@@ -46,7 +46,7 @@ namespace Dorrevio.Service.BackupWatchdog
         private static void ParseOptions(Options _opts)
         {
             _mOptions = _opts;
-            _mConfigName = _opts.ConfigName ?? null;
+            _mConfigName = _opts.ConfigName;
 
             if (!String.IsNullOrEmpty(_mConfigName))
                 if (!File.Exists(_mConfigName)) {Console.Error.WriteLine($"No such file exists {_mConfigName}"); Environment.Exit(1);}
@@ -56,7 +56,7 @@ namespace Dorrevio.Service.BackupWatchdog
 
             var boolOpts = new [] { _opts.DryRun, _opts.Force, _opts.Interactive };
 
-            if (boolOpts.Count(o => o == true) > 1) {
+            if (boolOpts.Count(o => o) > 1) {
                 String msg = "Conflicting options. Specify only one of --dryrun, --force, or --interactive. --interactive is the default.";
                 Console.Error.WriteLine(msg);
                 Environment.Exit(1);
@@ -84,7 +84,7 @@ namespace Dorrevio.Service.BackupWatchdog
 
         private static void ParseArguments(string[] _args)
         {
-            var result = Parser.Default.ParseArguments<Options> (_args)
+            Parser.Default.ParseArguments<Options> (_args)
                 .WithParsed(ParseOptions)
                 .WithNotParsed(ParseError);
         }
