@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.Net.Http;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Dorrevio.Net.Settings;
@@ -22,7 +21,7 @@ namespace Dorrevio.Service.BackupWatchdog
 
         private static readonly ILog log = LogManager.GetLogger(typeof(BackupWatchdog));
         string ServiceAuthToken = null;
-        private string api = $"{BackupWatchdog.GetSetting(WEBSITE_SETTING.WEBSITE_Address)}/{BackupWatchdog.GetSetting(WEBSITE_SETTING.WEBSITE_INTERNAL_APIDIR)}";
+        private string api = $"{GetSetting(WEBSITE_SETTING.WEBSITE_Address)}/{GetSetting(WEBSITE_SETTING.WEBSITE_INTERNAL_APIDIR)}";
 
         public void MonitorMissedBackups(RunMode mode = RunMode.ASK)
         {
@@ -57,7 +56,7 @@ namespace Dorrevio.Service.BackupWatchdog
                         string msg = "User didn't confirm; aborting";
                         log.Info(msg);
                         Console.Error.WriteLine(msg);
-                        System.Environment.Exit(1);
+                        Environment.Exit(1);
                     }
                 }
 
