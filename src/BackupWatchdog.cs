@@ -89,9 +89,7 @@ namespace Dorrevio.Service.BackupWatchdog
                 nv.Add("X-Auth-Token", ServiceAuthToken);
                 ServiceRequest request = new ServiceRequest(uri, HttpVerbs.GET, nv);
                 request.CreateRequest(null);
-                List<MissedBackup> full_response = request.MakeRequest<List<MissedBackup>>(true);
-
-                return full_response;
+                return request.MakeRequest<List<MissedBackup>>(true);
             }
         }
 
@@ -131,8 +129,7 @@ namespace Dorrevio.Service.BackupWatchdog
                 };
 
                 request.CreateRequest(suData);
-                var full_response = request.MakeRequest<LoginTicketDataViewModel>(true);
-                ServiceAuthToken = full_response.AuthToken;
+                ServiceAuthToken = request.MakeRequest<LoginTicketDataViewModel>(true).AuthToken;
             }
         }
     }
